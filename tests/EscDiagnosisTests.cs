@@ -182,7 +182,9 @@ public class EscDiagnosisTests
 			using (Host host = Start("160\nESTOP=10"))
 			{
 				Press(SoftKey.Expert);
-				StreamReader reader = new StreamReader(viewer.AcceptTcpClient().GetStream());
+				TcpClient client = viewer.AcceptTcpClient();
+				client.ReceiveTimeout = 9000;
+				StreamReader reader = new StreamReader(client.GetStream());
 				Assert.Equal("ESC channel error: ESTOP", reader.ReadLine());
 				Assert.Equal("ESC soft key Expert", reader.ReadLine());
 			}
