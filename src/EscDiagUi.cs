@@ -16,7 +16,7 @@ namespace BelneVel.EscDiag.EscDiagUI
 		public TraceParams TraceParams;
 	}
 
-	/// <summary>One data set: each signal's name and channels ("AB", 1 closed, 0 open).</summary>
+	// One data set: each signal's name and channels ("AB", 1 closed, 0 open).
 	public class EscData
 	{
 		public string[] Names;

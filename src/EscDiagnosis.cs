@@ -76,6 +76,12 @@ namespace BelneVel.EscDiagnosis
 				{
 					components.Dispose();
 				}
+				escDiagUi1.RunAquisition(false);
+				if(tvl != null)
+				{
+					Trace.Listeners.Remove(tvl);
+					tvl.Close();
+				}
 			}
 			base.Dispose( disposing );
 		}

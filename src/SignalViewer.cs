@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 namespace BelneVel.EscDiag.EscDiagUI
 {
-	/// <summary>Shows the last 40 samples of each signal: '-' closed, '_' open, 'X' channel error.</summary>
+	// Shows the last 40 samples of each signal: '-' closed, '_' open, 'X' channel error.
 	public class SignalViewer : UserControl
 	{
 		public bool WasHidenOnError;

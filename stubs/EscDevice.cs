@@ -16,7 +16,6 @@ namespace BelneVel.Devices
 			MfcRevision = int.Parse(File.ReadAllLines(file)[0]);
 		}
 
-		/// <summary>The signal lines NAME=AB of the current state.</summary>
 		public string[] Read()
 		{
 			return Array.FindAll(File.ReadAllLines(file), delegate(string line) { return line.Contains("="); });

@@ -1,5 +1,5 @@
-// Stand-in for the robot controller's HMI, which loads the page: its start (Host), plug-in frame, model,
-// message list, soft key commands, language database, trace listener and configuration types.
+// Stand-in for the robot controller's HMI that loads the page: start (Host), plug-in frame, model,
+// messages, soft keys, language, trace listener.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -209,7 +209,7 @@ namespace BelneVel.KRCModel.Commands
 
 namespace BelneVel.DataBaseService.Database
 {
-	/// <summary>Reads &lt;module&gt;.lang: lines KEY=text.</summary>
+	// Reads <module>.lang: lines KEY=text.
 	public class Database
 	{
 		private string folder;
@@ -290,6 +290,12 @@ namespace BelneVel.Debugging.Trace
 			{
 				writer = null;
 			}
+		}
+
+		public override void Close()
+		{
+			if (writer != null)
+				writer.Close();
 		}
 
 		public override void WriteLine(string message)
