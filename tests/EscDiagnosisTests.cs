@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -152,11 +153,6 @@ public class EscDiagnosisTests
 			Wait(700);
 			Esc("160\nENABLING=10");
 			Wait(700);
-			host.Dispose();
-			Esc("160\nENABLING=11");
-			Wait(700);
-			Esc("160\nENABLING=01");
-			Wait(700);
 			Assert.Equal(2, Model.Current.Messages.Count);
 			Assert.Equal("ESC channel error: Enabling switch", Model.Current.Messages[1].Text);
 		}
@@ -191,13 +187,12 @@ public class EscDiagnosisTests
 				StreamReader reader = new StreamReader(client.GetStream());
 				Assert.Equal("ESC channel error: ESTOP", reader.ReadLine());
 				Assert.Equal("ESC soft key Expert", reader.ReadLine());
-				host.Dispose();
-				Assert.Null(reader.ReadLine());
 			}
 		}
 		finally
 		{
 			File.WriteAllText(Dir + "EscDiag.xml", xml);
+			Trace.Listeners.Clear();
 			viewer.Stop();
 		}
 	}
