@@ -290,10 +290,7 @@ namespace BelneVel.EscDiagnosis
 			if (e.EscMessage == null)
 				SendInfo(e.EscMessageID);
 			else
-			{
-				string dummyLanguage = GetLanguageString(e.EscMessage);
-				SendInfo(e.EscMessageID,dummyLanguage);
-			}
+				SendInfo(e.EscMessageID, GetLanguageString(e.EscMessage));
 
 			// A reconfiguration request closes the plug-in after the info message has been sent.
 			if (e.EscMessageID == EscDiagUi.Messages.RECONFIG_REQUEST)
